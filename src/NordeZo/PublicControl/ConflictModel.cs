@@ -1,0 +1,4 @@
+namespace NordeZo.PublicControl
+{
+    public enum ConflictModel { Continue, RollBack };
+}
