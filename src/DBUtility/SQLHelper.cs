@@ -800,7 +800,7 @@ namespace DBUtility
                         {
                             parameter.StrDsTablename = parameter.StrTableName;
                         }
-                        dset.Merge(ExecuteDataSet(sqlPagination, parameter.StrTableName));
+                        dset.Merge(ExecuteDataSet(sqlPagination, parameter.StrDsTablename));
                         if (dset.Tables[parameter.StrDsTablename].Rows.Count > 0)
                         {
                             dset.Tables[parameter.StrDsTablename].Rows[0].RowError = count.ToString();
@@ -872,7 +872,7 @@ namespace DBUtility
             try
             {
                 SqlDataAdapter sda = new SqlDataAdapter(comm);
-                sda.Fill(ds, comm.Parameters["@TableName"].ParameterName);
+                sda.Fill(ds, comm.Parameters["@TableName"].Value.ToString());
                 if (sqlConn != null && sqlConn.State != ConnectionState.Closed)
                 {
                     sqlConn.Close();

@@ -1,0 +1,155 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using NordeZo.PublicControl;
+using Services.PUBLIC;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    [Collection("Database")]
+    public class DataAccessBaseTests
+    {
+        /// <summary>A data access class as callers write them: it fills the save commands of its table.</summary>
+        private class Saver : DataAccessBase
+        {
+            private readonly string table;
+
+            public Saver(string table, bool isAutonomy, ConflictModel conflictModel, SqlConnection conn, SqlTransaction tran, DataTable dt)
+                : base(isAutonomy, conflictModel, conn, tran, dt)
+            {
+                this.table = table;
+            }
+
+            protected override void OnGeneratingCommand(string commandType, SqlCommand command)
+            {
+                StandIn.SaveCommand(command, commandType, table);
+            }
+        }
+
+        private static int[] Ids(DataTable table)
+        {
+            return table.Rows.Cast<DataRow>().Select(row => Convert.ToInt32(row["Id"])).ToArray();
+        }
+
+        private static SelectPaginationParameter Page(string table, int index, int size, string condition)
+        {
+            return new SelectPaginationParameter
+            {
+                StrTableName = table, StrSelectField = "Id, Name", StrOrderField = "Id",
+                IntPageIndex = index, IntPageSize = size, StrSqlSelectCondition = condition,
+            };
+        }
+
+        private static DataTable Load(string table)
+        {
+            return new DataAccessBase().SelectDataSet(new SqlCommand("SELECT Id, Name, Amount FROM " + table + " ORDER BY Id"), new[] { table }).Tables[table];
+        }
+
+        [Fact]
+        public void SelectDataSetWithoutPaginationAddsTheAnd()
+        {
+            StandIn.CreateTable("D1", 5);
+            SelectPaginationParameter parameter = Page("D1", 0, 0, "Id > 3");
+            parameter.IsNotPagination = true;
+
+            Assert.Equal(new[] { 4, 5 }, Ids(DataAccessBase.SelectDataSet(parameter).Tables["D1"]));
+        }
+
+        [Fact]
+        public void SelectPaginationPagesFallsBackAndAnswersEmptyOrMissingTables()
+        {
+            StandIn.CreateTable("D2", 5);
+            DataSet page = DataAccessBase.SelectDataSet(Page("D2", 2, 2, "WHERE Amount > 0"));
+            Assert.Equal(new[] { 3, 4 }, Ids(page.Tables["D2"]));
+            Assert.Equal("5", page.ExtendedProperties["SelectRowCount"]);
+            Assert.Equal("5", page.Tables["D2"].Rows[0].RowError);
+
+            Assert.Equal(new[] { 5 }, Ids(DataAccessBase.SelectPagination(Page("D2", 9, 2, null)).Tables["D2"]));
+            Assert.Equal(0, DataAccessBase.SelectPagination(Page("D2", 1, 2, "AND(Id > 9)")).Tables["D2"].Rows.Count);
+            Assert.Equal("表名不能为空", Assert.Throws<Exception>(() => DataAccessBase.SelectPagination(Page(null, 1, 2, null))).Message);
+        }
+
+        [Fact]
+        public void SelectPaginationByArgumentsReturnsThatPage()
+        {
+            StandIn.CreateTable("D3", 5);
+
+            DataSet page = DataAccessBase.SelectPagination("D3", 2, 2, 1, "Id", "Id, Name", "Amount > 10", 0);
+
+            Assert.Equal(new[] { 3, 2 }, Ids(page.Tables["D3"]));
+        }
+
+        [Fact]
+        public void SelectDataSetFillsTheNamedTablesOfACommand()
+        {
+            StandIn.CreateTable("D5", 3);
+            var command = new SqlCommand("SELECT Id FROM D5 WHERE Id = @Id; SELECT Id FROM D5 WHERE Id > @Id");
+            command.Parameters.AddWithValue("@Id", 2);
+
+            DataSet data = new DataAccessBase().SelectDataSet(command, new[] { "Two", "Rest" });
+
+            Assert.Equal(new[] { 2 }, Ids(data.Tables["Two"]));
+            Assert.Equal(new[] { 3 }, Ids(data.Tables["Rest"]));
+        }
+
+        [Fact]
+        public void SelectNonQueryAndSelectScalarRunCommands()
+        {
+            StandIn.CreateTable("D6", 3);
+            var update = new SqlCommand("UPDATE D6 SET Amount = Amount + @Step");
+            update.Parameters.AddWithValue("@Step", 1);
+
+            Assert.Equal(3, new DataAccessBase().SelectNonQuery(update));
+            Assert.Equal(63, new DataAccessBase().SelectScalar(new SqlCommand("SELECT SUM(Amount) FROM D6")));
+        }
+
+        [Fact]
+        public void UpdateDataContinueMarksTheFailingRowAndSavesTheRest()
+        {
+            StandIn.CreateTable("D7", 3);
+            DataTable table = Load("D7");
+            table.Rows[1]["Name"] = "gone meanwhile";
+            table.Rows.Add(4, "new", 40);
+            StandIn.Scalar("DELETE FROM D7 WHERE Id = 2");
+            var saver = new Saver("D7", true, ConflictModel.Continue, null, null, table);
+
+            Assert.False(saver.UpdateData());
+
+            Assert.NotEqual("", table.Rows[1].RowError);
+            Assert.Equal(1, StandIn.Scalar("SELECT COUNT(*) FROM D7 WHERE Id = 4"));
+        }
+
+        [Fact]
+        public void UpdateDataRollBackUndoesEverythingAndThrows()
+        {
+            StandIn.CreateTable("D7b", 3);
+            DataTable table = Load("D7b");
+            table.Rows.Add(4, "new", 40);
+            table.Rows[1]["Name"] = "gone meanwhile";
+            StandIn.Scalar("DELETE FROM D7b WHERE Id = 2");
+
+            Assert.Throws<DBConcurrencyException>(() => new Saver("D7b", true, ConflictModel.RollBack, null, null, table).UpdateData());
+
+            Assert.Equal(0, StandIn.Scalar("SELECT COUNT(*) FROM D7b WHERE Id = 4"));
+        }
+
+        [Fact]
+        public void UpdateDataInTheCallersTransactionGoesWithIt()
+        {
+            StandIn.CreateTable("D7c", 2);
+            DataTable table = Load("D7c");
+            table.Rows[0].Delete();
+            using (SqlConnection connection = Connecter.CreateConnection())
+            {
+                connection.Open();
+                SqlTransaction transaction = connection.BeginTransaction();
+                Assert.True(new Saver("D7c", false, ConflictModel.RollBack, connection, transaction, table).UpdateData());
+                Assert.Equal(1, (int)new SqlCommand("SELECT COUNT(*) FROM D7c", connection, transaction).ExecuteScalar());
+                transaction.Rollback();
+            }
+            Assert.Equal(2, StandIn.Scalar("SELECT COUNT(*) FROM D7c"));
+        }
+    }
+}
