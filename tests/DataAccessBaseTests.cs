@@ -28,11 +28,6 @@ namespace BackEnd.Tests
             }
         }
 
-        private static int[] Ids(DataTable table)
-        {
-            return table.Rows.Cast<DataRow>().Select(row => Convert.ToInt32(row["Id"])).ToArray();
-        }
-
         private static SelectPaginationParameter Page(string table, int index, int size, string condition)
         {
             return new SelectPaginationParameter
@@ -54,7 +49,7 @@ namespace BackEnd.Tests
             SelectPaginationParameter parameter = Page("D1", 0, 0, "Id > 3");
             parameter.IsNotPagination = true;
 
-            Assert.Equal(new[] { 4, 5 }, Ids(DataAccessBase.SelectDataSet(parameter).Tables["D1"]));
+            Assert.Equal(new[] { 4, 5 }, StandIn.Ids(DataAccessBase.SelectDataSet(parameter).Tables["D1"]));
         }
 
         [Fact]
@@ -62,11 +57,11 @@ namespace BackEnd.Tests
         {
             StandIn.CreateTable("D2", 5);
             DataSet page = DataAccessBase.SelectDataSet(Page("D2", 2, 2, "WHERE Amount > 0"));
-            Assert.Equal(new[] { 3, 4 }, Ids(page.Tables["D2"]));
+            Assert.Equal(new[] { 3, 4 }, StandIn.Ids(page.Tables["D2"]));
             Assert.Equal("5", page.ExtendedProperties["SelectRowCount"]);
             Assert.Equal("5", page.Tables["D2"].Rows[0].RowError);
 
-            Assert.Equal(new[] { 5 }, Ids(DataAccessBase.SelectPagination(Page("D2", 9, 2, null)).Tables["D2"]));
+            Assert.Equal(new[] { 5 }, StandIn.Ids(DataAccessBase.SelectPagination(Page("D2", 9, 2, null)).Tables["D2"]));
             Assert.Equal(0, DataAccessBase.SelectPagination(Page("D2", 1, 2, "AND(Id > 9)")).Tables["D2"].Rows.Count);
             Assert.Equal("表名不能为空", Assert.Throws<Exception>(() => DataAccessBase.SelectPagination(Page(null, 1, 2, null))).Message);
         }
@@ -78,7 +73,7 @@ namespace BackEnd.Tests
 
             DataSet page = DataAccessBase.SelectPagination("D3", 2, 2, 1, "Id", "Id, Name", "Amount > 10", 0);
 
-            Assert.Equal(new[] { 3, 2 }, Ids(page.Tables["D3"]));
+            Assert.Equal(new[] { 3, 2 }, StandIn.Ids(page.Tables["D3"]));
         }
 
         [Fact]
@@ -90,8 +85,8 @@ namespace BackEnd.Tests
 
             DataSet data = new DataAccessBase().SelectDataSet(command, new[] { "Two", "Rest" });
 
-            Assert.Equal(new[] { 2 }, Ids(data.Tables["Two"]));
-            Assert.Equal(new[] { 3 }, Ids(data.Tables["Rest"]));
+            Assert.Equal(new[] { 2 }, StandIn.Ids(data.Tables["Two"]));
+            Assert.Equal(new[] { 3 }, StandIn.Ids(data.Tables["Rest"]));
         }
 
         [Fact]

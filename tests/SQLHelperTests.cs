@@ -11,11 +11,6 @@ namespace BackEnd.Tests
     [Collection("Database")]
     public class SQLHelperTests
     {
-        private static int[] Ids(DataTable table)
-        {
-            return table.Rows.Cast<DataRow>().Select(row => Convert.ToInt32(row["Id"])).ToArray();
-        }
-
         private static SelectPaginationParameter Page(string table, int index, int size, int orderType)
         {
             return new SelectPaginationParameter
@@ -37,7 +32,7 @@ namespace BackEnd.Tests
 
             DataSet data = new SQLHelper().SelectDataSet(parameter);
 
-            Assert.Equal(new[] { 5, 4, 3 }, Ids(data.Tables["Result"]));
+            Assert.Equal(new[] { 5, 4, 3 }, StandIn.Ids(data.Tables["Result"]));
         }
 
         [Fact]
@@ -49,10 +44,10 @@ namespace BackEnd.Tests
 
             DataSet data = new SQLHelper().SelectDataSet(parameter);
 
-            Assert.Equal(new[] { 4, 5, 6 }, Ids(data.Tables["H2"]));
+            Assert.Equal(new[] { 4, 5, 6 }, StandIn.Ids(data.Tables["H2"]));
             Assert.Equal("7", data.ExtendedProperties["SelectRowCount"]);
             Assert.Equal("7", data.Tables["H2"].Rows[0].RowError);
-            Assert.Equal(new[] { 7, 6, 5 }, Ids(new SQLHelper().SelectPagination(Page("H2", 1, 3, 1)).Tables["H2"]));
+            Assert.Equal(new[] { 7, 6, 5 }, StandIn.Ids(new SQLHelper().SelectPagination(Page("H2", 1, 3, 1)).Tables["H2"]));
         }
 
         [Fact]
@@ -60,7 +55,7 @@ namespace BackEnd.Tests
         {
             StandIn.CreateTable("H2b", 7);
             SelectPaginationParameter pastTheEnd = Page("H2b", 5, 3, 0);
-            Assert.Equal(new[] { 7 }, Ids(new SQLHelper().SelectPagination(pastTheEnd).Tables["H2b"]));
+            Assert.Equal(new[] { 7 }, StandIn.Ids(new SQLHelper().SelectPagination(pastTheEnd).Tables["H2b"]));
             Assert.Equal(3, pastTheEnd.IntPageIndex);
 
             SelectPaginationParameter none = Page("H2b", 1, 3, 0);
@@ -83,7 +78,7 @@ namespace BackEnd.Tests
 
             DataSet data = new SQLHelper().SelectPagination_By_Sql(parameter);
 
-            Assert.Equal(new[] { 4, 5 }, Ids(data.Tables["Page"]));
+            Assert.Equal(new[] { 4, 5 }, StandIn.Ids(data.Tables["Page"]));
             Assert.Equal("5", data.ExtendedProperties["SelectRowCount"]);
         }
 
@@ -94,17 +89,17 @@ namespace BackEnd.Tests
             var two = new SqlCommand("SELECT Id FROM H5 WHERE Id < 3; SELECT Id FROM H5 WHERE Id = @Id");
             two.Parameters.AddWithValue("@Id", 4);
             DataSet data = new SQLHelper().SelectDataSet(two, new[] { "Small", "Four" });
-            Assert.Equal(new[] { 1, 2 }, Ids(data.Tables["Small"]));
-            Assert.Equal(new[] { 4 }, Ids(data.Tables["Four"]));
+            Assert.Equal(new[] { 1, 2 }, StandIn.Ids(data.Tables["Small"]));
+            Assert.Equal(new[] { 4 }, StandIn.Ids(data.Tables["Four"]));
 
             DataSet page = new SQLHelper().ExecuteDataSet("P_SelectPagination", new[] { "Page" },
                 new SqlParameter("@TableName", "H5"), new SqlParameter("@PageSize", 2), new SqlParameter("@PageIndex", 2),
                 new SqlParameter("@OrderType", (object)0), new SqlParameter("@OrderField", "Id"), new SqlParameter("@SelectField", "Id"),
                 new SqlParameter("@strWhere", ""), new SqlParameter("@SelectType", (object)0));
-            Assert.Equal(new[] { 3, 4 }, Ids(page.Tables["Page"]));
+            Assert.Equal(new[] { 3, 4 }, StandIn.Ids(page.Tables["Page"]));
 
             DataSet sqls = new SQLHelper().ExecuteDataSet(new[] { "SELECT Id FROM H5 WHERE Id = 1", "SELECT Id FROM H5 WHERE Id = 2" }, new[] { "A", "B" });
-            Assert.Equal(new[] { 2 }, Ids(sqls.Tables["B"]));
+            Assert.Equal(new[] { 2 }, StandIn.Ids(sqls.Tables["B"]));
             Assert.Null(new SQLHelper().ExecuteDataSet(new[] { "SELECT Id FROM H5" }, new[] { "A", "B" }));
             Assert.Equal(4, new SQLHelper().ExecuteDataSet("SELECT Id FROM H5", "All").Tables["All"].Rows.Count);
 
@@ -118,7 +113,7 @@ namespace BackEnd.Tests
             procedure.Parameters.AddWithValue("@SelectField", "Id");
             procedure.Parameters.AddWithValue("@strWhere", "");
             procedure.Parameters.AddWithValue("@SelectType", 0);
-            Assert.Equal(new[] { 4, 3, 2 }, Ids(new SQLHelper().ConvertToDS(procedure).Tables["H5"]));
+            Assert.Equal(new[] { 4, 3, 2 }, StandIn.Ids(new SQLHelper().ConvertToDS(procedure).Tables["H5"]));
         }
 
         [Fact]

@@ -71,6 +71,12 @@ namespace BackEnd.Tests
             }
         }
 
+        /// <summary>The Id column of table's rows.</summary>
+        public static int[] Ids(DataTable table)
+        {
+            return table.Rows.Cast<DataRow>().Select(row => Convert.ToInt32(row["Id"])).ToArray();
+        }
+
         /// <summary>Fills command with the statement of commandType ("Insert", "Update" or "Delete") for a table of CreateTable, its parameters bound to the columns.</summary>
         public static SqlCommand SaveCommand(SqlCommand command, string commandType, string table)
         {
