@@ -121,13 +121,13 @@ namespace BackEnd.Tests
         {
             StandIn.CreateTable("D7b", 3);
             DataTable table = Load("D7b");
-            table.Rows.Add(4, "new", 40);
-            table.Rows[1]["Name"] = "gone meanwhile";
-            StandIn.Scalar("DELETE FROM D7b WHERE Id = 2");
+            table.Rows[0]["Name"] = "saved first";
+            table.Rows[2]["Name"] = "gone meanwhile";
+            StandIn.Scalar("DELETE FROM D7b WHERE Id = 3");
 
             Assert.Throws<DBConcurrencyException>(() => new Saver("D7b", true, ConflictModel.RollBack, null, null, table).UpdateData());
 
-            Assert.Equal(0, StandIn.Scalar("SELECT COUNT(*) FROM D7b WHERE Id = 4"));
+            Assert.Equal("Name1", StandIn.Scalar("SELECT Name FROM D7b WHERE Id = 1"));
         }
 
         [Fact]
