@@ -21,7 +21,7 @@ using (var loader = new Session(dbPath, procedures))
     {
         foreach (string batch in Regex.Split(File.ReadAllText(schema), @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
         {
-            loader.RunBatch(batch, new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase), new TokenWriter());
+            loader.RunBatch(batch, Session.NewVariables(), new TokenWriter());
         }
     }
 }

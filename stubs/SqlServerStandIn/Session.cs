@@ -19,8 +19,8 @@ namespace SqlServerStandIn
     public class Procedure
     {
         public string Name;
-        public List<string> Parameters = new List<string>();
-        public Dictionary<string, object> Defaults = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Each parameter with its default value (null when it has none).</summary>
+        public Dictionary<string, object> Parameters = Session.NewVariables();
         public string Body;
     }
 
@@ -39,6 +39,19 @@ namespace SqlServerStandIn
         }
 
         public void Dispose() => connection.Dispose();
+
+        /// <summary>A new set of T-SQL variables, their names case-insensitive.</summary>
+        public static Dictionary<string, object> NewVariables() => new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The value of variable name, or the error SQL Server gives for an undeclared one.</summary>
+        public static object Variable(Dictionary<string, object> vars, string name)
+        {
+            if (!vars.TryGetValue(name, out object value))
+            {
+                throw new SqlError("Must declare the scalar variable \"" + name + "\".");
+            }
+            return value;
+        }
 
         public void Execute(string sql)
         {
@@ -72,9 +85,9 @@ namespace SqlServerStandIn
             {
                 throw new SqlError("Could not find stored procedure '" + name + "'.");
             }
-            foreach (string parameter in procedure.Parameters)
+            foreach (var parameter in procedure.Parameters)
             {
-                frame[parameter] = procedure.Defaults.TryGetValue(parameter, out object value) ? value : null;
+                frame[parameter.Key] = parameter.Value;
             }
             for (int i = 0; i < names.Count; i++)
             {
@@ -132,9 +145,10 @@ namespace SqlServerStandIn
             }
             else if (word == "SET" && t[i + 1].Kind == TokenKind.Variable)
             {
-                if (!t[i + 2].Is("=") || !vars.ContainsKey(t[i + 1].Text))
+                Variable(vars, t[i + 1].Text);
+                if (!t[i + 2].Is("="))
                 {
-                    throw new SqlError("Must declare the scalar variable \"" + t[i + 1].Text + "\".");
+                    throw new SqlError("Incorrect syntax near '" + t[i + 2].Text + "'.");
                 }
                 vars[t[i + 1].Text] = new Expression(t, vars).Evaluate(i + 3, end);
             }
@@ -145,7 +159,7 @@ namespace SqlServerStandIn
             else if ((word == "EXEC" || word == "EXECUTE") && t[i + 1].Is("("))
             {
                 object text = new Expression(t, vars).Evaluate(i + 1, end);
-                RunBatch(Convert.ToString(text, CultureInfo.InvariantCulture), new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase), writer);
+                RunBatch(Convert.ToString(text, CultureInfo.InvariantCulture), NewVariables(), writer);
             }
             else if (word == "CREATE" && (t[i + 1].Word == "PROC" || t[i + 1].Word == "PROCEDURE"))
             {
@@ -167,12 +181,9 @@ namespace SqlServerStandIn
             int body = t.FindIndex(i, end - i, x => x.Word == "AS");
             foreach (var (start, stop) in Split(t, t[i].Is("(") ? i + 1 : i, t[body - 1].Is(")") ? body - 1 : body))
             {
-                procedure.Parameters.Add(t[start].Text);
                 int equals = t.FindIndex(start, stop - start, x => x.Is("="));
-                if (equals >= 0)
-                {
-                    procedure.Defaults[t[start].Text] = new Expression(t, vars).Evaluate(equals + 1, t[stop - 1].Word.StartsWith("OUT") ? stop - 1 : stop);
-                }
+                procedure.Parameters[t[start].Text] = equals < 0 ? null
+                    : new Expression(t, vars).Evaluate(equals + 1, t[stop - 1].Word.StartsWith("OUT") ? stop - 1 : stop);
             }
             procedure.Body = sql.Substring(t[body + 1].Start, t[end - 1].End - t[body + 1].Start);
             procedures[procedure.Name] = procedure;
@@ -186,10 +197,7 @@ namespace SqlServerStandIn
             command.CommandText = top.Success ? "select " + text.Substring(top.Length) + " LIMIT " + top.Groups[1].Value : text;
             foreach (Token variable in tokens.Where(x => x.Kind == TokenKind.Variable && !x.Text.StartsWith("@@")))
             {
-                if (!vars.TryGetValue(variable.Text, out object value))
-                {
-                    throw new SqlError("Must declare the scalar variable \"" + variable.Text + "\".");
-                }
+                object value = Variable(vars, variable.Text);
                 if (!command.Parameters.Contains(variable.Text))
                 {
                     command.Parameters.AddWithValue(variable.Text, value is decimal number ? (double)number : value ?? DBNull.Value);
@@ -473,10 +481,7 @@ namespace SqlServerStandIn
                 case TokenKind.Number:
                     return token.Text.Contains('.') ? double.Parse(token.Text, CultureInfo.InvariantCulture) : long.Parse(token.Text, CultureInfo.InvariantCulture);
                 case TokenKind.Variable:
-                    if (!vars.TryGetValue(token.Text, out object value))
-                    {
-                        throw new SqlError("Must declare the scalar variable \"" + token.Text + "\".");
-                    }
+                    object value = Session.Variable(vars, token.Text);
                     return value is int or short or byte ? Convert.ToInt64(value) : value;
             }
             if (token.Word == "NULL")

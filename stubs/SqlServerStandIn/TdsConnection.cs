@@ -64,7 +64,7 @@ namespace SqlServerStandIn
                 case SqlBatch:
                     SkipAllHeaders(reader);
                     string text = Encoding.Unicode.GetString(message, (int)reader.BaseStream.Position, message.Length - (int)reader.BaseStream.Position);
-                    Finish(writer, 0xFD, () => session.RunBatch(text, new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase), writer));
+                    Finish(writer, 0xFD, () => session.RunBatch(text, Session.NewVariables(), writer));
                     break;
                 case Rpc:
                     SkipAllHeaders(reader);
@@ -99,7 +99,7 @@ namespace SqlServerStandIn
         void CallProcedure(BinaryReader reader, TokenWriter writer)
         {
             writer.InProcedure = true;
-            Finish(writer, 0xFE, () => CallProcedure(reader, writer, new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)));
+            Finish(writer, 0xFE, () => CallProcedure(reader, writer, Session.NewVariables()));
         }
 
         void CallProcedure(BinaryReader reader, TokenWriter writer, Dictionary<string, object> frame)
