@@ -1,5 +1,6 @@
 using System.Data;
 using System.Data.SqlClient;
+using System.Threading;
 using DBUtility;
 using NordeZo.PublicControl;
 using Xunit;
@@ -18,6 +19,11 @@ namespace BackEnd.Tests
 
             SqlConnection shared = Connecter.GetConnection();
             Assert.Same(shared, Connecter.GetConnection());
+            SqlConnection otherThreads = null;
+            var thread = new Thread(() => otherThreads = Connecter.GetConnection());
+            thread.Start();
+            thread.Join();
+            Assert.NotSame(shared, otherThreads);
             shared.Open();
             SqlConnection second = Connecter.GetConnection();
             Assert.NotSame(shared, second);

@@ -50,6 +50,8 @@ namespace BackEnd.Tests
             parameter.IsNotPagination = true;
 
             Assert.Equal(new[] { 4, 5 }, StandIn.Ids(DataAccessBase.SelectDataSet(parameter).Tables["D1"]));
+            parameter.StrSqlSelectCondition = "AND(Id < 2)";
+            Assert.Equal(new[] { 1 }, StandIn.Ids(DataAccessBase.SelectDataSet(parameter).Tables["D1"]));
         }
 
         [Fact]
@@ -74,6 +76,7 @@ namespace BackEnd.Tests
             DataSet page = DataAccessBase.SelectPagination("D3", 2, 2, 1, "Id", "Id, Name", "Amount > 10", 0);
 
             Assert.Equal(new[] { 3, 2 }, StandIn.Ids(page.Tables["D3"]));
+            Assert.Equal(new[] { 5 }, StandIn.Ids(DataAccessBase.SelectPagination("D3", 1, 2, 0, "Id", "Id", "AND(Id > 3)", 0).Tables["D3"]));
         }
 
         [Fact]
@@ -98,6 +101,14 @@ namespace BackEnd.Tests
 
             Assert.Equal(3, new DataAccessBase().SelectNonQuery(update));
             Assert.Equal(63, new DataAccessBase().SelectScalar(new SqlCommand("SELECT SUM(Amount) FROM D6")));
+            using (SqlConnection connection = Connecter.CreateConnection())
+            {
+                connection.Open();
+                SqlTransaction transaction = connection.BeginTransaction();
+                var callers = new DataAccessBase(false, ConflictModel.RollBack, connection, transaction, null);
+                Assert.Equal(3, callers.SelectNonQuery(new SqlCommand("DELETE FROM D6", connection, transaction)));
+                transaction.Rollback();
+            }
         }
 
         [Fact]
@@ -128,6 +139,12 @@ namespace BackEnd.Tests
             Assert.Throws<DBConcurrencyException>(() => new Saver("D7b", true, ConflictModel.RollBack, null, null, table).UpdateData());
 
             Assert.Equal("Name1", StandIn.Scalar("SELECT Name FROM D7b WHERE Id = 1"));
+
+            string configured = Connecter.connectString;
+            Connecter.connectString = StandIn.Unreachable;
+            var unreachable = new Saver("D7b", true, ConflictModel.RollBack, null, null, table);
+            Connecter.connectString = configured;
+            Assert.Throws<SqlException>(() => unreachable.UpdateData());
         }
 
         [Fact]

@@ -57,6 +57,11 @@ namespace BackEnd.Tests
             SelectPaginationParameter pastTheEnd = Page("H2b", 5, 3, 0);
             Assert.Equal(new[] { 7 }, StandIn.Ids(new SQLHelper().SelectPagination(pastTheEnd).Tables["H2b"]));
             Assert.Equal(3, pastTheEnd.IntPageIndex);
+            using (var connection = new SqlConnection(SQLHelper.SQLConnectionString))
+            {
+                connection.Open();
+                Assert.Equal(new[] { 1, 2, 3 }, StandIn.Ids(new SQLHelper(false, null, connection).SelectPagination(Page("H2b", 1, 3, 0)).Tables["H2b"]));
+            }
 
             SelectPaginationParameter none = Page("H2b", 1, 3, 0);
             none.StrSqlSelectCondition = "AND Id > 100";
@@ -80,6 +85,12 @@ namespace BackEnd.Tests
 
             Assert.Equal(new[] { 4, 5 }, StandIn.Ids(data.Tables["Page"]));
             Assert.Equal("5", data.ExtendedProperties["SelectRowCount"]);
+            Assert.Equal(new[] { 5, 6 }, StandIn.Ids(new SQLHelper().SelectPagination_By_Sql(Page("H4", 9, 2, 0)).Tables["H4"]));
+            using (var connection = new SqlConnection(SQLHelper.SQLConnectionString))
+            {
+                connection.Open();
+                Assert.Equal(new[] { 1, 2 }, StandIn.Ids(new SQLHelper(false, null, connection).SelectPagination_By_Sql(Page("H4", 1, 2, 0)).Tables["H4"]));
+            }
         }
 
         [Fact]
@@ -97,6 +108,8 @@ namespace BackEnd.Tests
                 new SqlParameter("@OrderType", (object)0), new SqlParameter("@OrderField", "Id"), new SqlParameter("@SelectField", "Id"),
                 new SqlParameter("@strWhere", ""), new SqlParameter("@SelectType", (object)0));
             Assert.Equal(new[] { 3, 4 }, StandIn.Ids(page.Tables["Page"]));
+            DataSet text = new SQLHelper().ExecuteDataSet("SELECT Id FROM H5 WHERE Id > @Id", new[] { "Text" }, new SqlParameter("@Id", 2));
+            Assert.Equal(new[] { 3, 4 }, StandIn.Ids(text.Tables["Text"]));
 
             DataSet sqls = new SQLHelper().ExecuteDataSet(new[] { "SELECT Id FROM H5 WHERE Id = 1", "SELECT Id FROM H5 WHERE Id = 2" }, new[] { "A", "B" });
             Assert.Equal(new[] { 2 }, StandIn.Ids(sqls.Tables["B"]));
@@ -104,6 +117,11 @@ namespace BackEnd.Tests
             Assert.Equal(4, new SQLHelper().ExecuteDataSet("SELECT Id FROM H5", "All").Tables["All"].Rows.Count);
 
             Assert.Equal(4, new SQLHelper().ConvertTodataset(new SqlCommand("SELECT Id FROM H5")).Tables[0].Rows.Count);
+            using (var connection = new SqlConnection(SQLHelper.SQLConnectionString))
+            {
+                connection.Open();
+                Assert.Equal(4, new SQLHelper(false, null, connection).ConvertTodataset(new SqlCommand("SELECT Id FROM H5")).Tables[0].Rows.Count);
+            }
             var procedure = new SqlCommand("P_SelectPagination") { CommandType = CommandType.StoredProcedure };
             procedure.Parameters.AddWithValue("@TableName", "H5");
             procedure.Parameters.AddWithValue("@PageSize", 3);
@@ -200,10 +218,16 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void DBAdapterUpdateRefusesAMissingTableOrCommand()
+        public void DBAdapterUpdateRefusesAMissingTableOrCommandAndPassesOnTheConnectionsError()
         {
             Assert.Throws<ArgumentNullException>(() => new SQLHelper().DBAdapterUpdate(null, new SqlCommand(), null, null));
             Assert.Throws<ArgumentNullException>(() => new SQLHelper().DBAdapterUpdate(new DataTable(), null, null, null));
+
+            string configured = SQLHelper.SQLConnectionString;
+            SQLHelper.SQLConnectionString = StandIn.Unreachable;
+            var helper = new SQLHelper();
+            SQLHelper.SQLConnectionString = configured;
+            Assert.Throws<Exception>(() => helper.DBAdapterUpdate(new DataTable(), new SqlCommand(), null, null));
         }
     }
 }

@@ -17,6 +17,9 @@ namespace BackEnd.Tests
     {
         public static readonly string ConnectionString = ConfigurationManager.ConnectionStrings["DordaRiaDataBase"].ConnectionString;
 
+        /// <summary>The configured string pointed at a port of this machine where no server listens.</summary>
+        public static readonly string Unreachable = new SqlConnectionStringBuilder(ConnectionString) { DataSource = "127.0.0.1,1", ConnectTimeout = 2 }.ConnectionString;
+
         private readonly Process server;
 
         public StandIn()

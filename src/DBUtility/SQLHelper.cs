@@ -157,7 +157,7 @@ namespace DBUtility
             }
             catch (Exception ex)
             {
-                if (mIsAutonomy)
+                if (mIsAutonomy && mTran != null && mTran.Connection != null)
                 {
                     mTran.Rollback();
                 }
@@ -214,7 +214,7 @@ namespace DBUtility
         #region ExecuteNonQuery命令
         private void PrepareCommand(SqlCommand sqlCmd, SqlConnection sqlCon, string cmdText, params SqlParameter[] commandParameters)
         {
-            sqlCmd.CommandType = CommandType.StoredProcedure;
+            sqlCmd.CommandType = cmdText.Trim().Split().Length > 1 ? CommandType.Text : CommandType.StoredProcedure;
             sqlCmd.CommandText = cmdText;
             if (commandParameters != null)
             {
@@ -330,11 +330,11 @@ namespace DBUtility
                  sql = parameter.StrSqlSelectCondition == null ? "" : parameter.StrSqlSelectCondition.Trim();
                  if (sql != "")
                  {
-                     if (sql.Substring(0, 5).ToUpper() == "WHERE")
+                     if (sql.Length >= 5 && sql.Substring(0, 5).ToUpper() == "WHERE")
                      {
                          sql = sql.Substring(5);
                      }
-                     if (sql.Substring(0, 4).ToUpper() != "AND " && sql.Substring(0, 4).ToUpper() != "AND(")
+                     if (sql.Length < 4 || (sql.Substring(0, 4).ToUpper() != "AND " && sql.Substring(0, 4).ToUpper() != "AND("))
                      {
                          sql = "AND " + sql;
                      }
@@ -663,11 +663,11 @@ namespace DBUtility
                 sql = parameter.StrSqlSelectCondition == null ? "" : parameter.StrSqlSelectCondition.Trim();
                 if (sql != "")
                 {
-                    if (sql.Substring(0, 5).ToUpper() == "WHERE")
+                    if (sql.Length >= 5 && sql.Substring(0, 5).ToUpper() == "WHERE")
                     {
                         sql = sql.Substring(5);
                     }
-                    if (sql.Substring(0, 4).ToUpper() != "AND " && sql.Substring(0, 4).ToUpper() != "AND(")
+                    if (sql.Length < 4 || (sql.Substring(0, 4).ToUpper() != "AND " && sql.Substring(0, 4).ToUpper() != "AND("))
                     {
                         sql = "AND " + sql;
                     }
@@ -684,8 +684,8 @@ namespace DBUtility
                     if (sqlConn != null && sqlConn.State != ConnectionState.Open)
                     {
                         sqlConn.Open();
-                        cmd.Connection = sqlConn;
                     }
+                    cmd.Connection = sqlConn;
                 }
                 object obj = cmd.ExecuteScalar();
                 if (obj != null)
@@ -778,8 +778,8 @@ namespace DBUtility
                     if (sqlConn != null && sqlConn.State != ConnectionState.Open)
                     {
                         sqlConn.Open();
-                        cmd.Connection = sqlConn;
                     }
+                    cmd.Connection = sqlConn;
                 }
                 object obj = cmd.ExecuteScalar();
                 if (obj != null)
@@ -793,7 +793,7 @@ namespace DBUtility
                         endIndex = startIndex + parameter.IntPageSize - 1;
                         if (startIndex > count)
                         {
-                            startIndex = count - parameter.IntPageSize;
+                            startIndex = count - parameter.IntPageSize + 1;
                         }
                         string sqlPagination = "select Top  " + parameter.IntPageSize + " * from (select  *, ROW_NUMBER() Over( order by " + parameter.StrOrderField + ") as ROWNO  from ( " + strSqlSelect + ")as TempTable1) as TempTable where ROWNO between " + startIndex + " and " + endIndex;
                         if (parameter.StrDsTablename == null)
@@ -839,7 +839,8 @@ namespace DBUtility
         /// <returns></returns>
         public DataSet ConvertTodataset(SqlCommand comm)
         {
-            sqlConn.Open();
+            if (sqlConn.State != ConnectionState.Open)
+                sqlConn.Open();
             comm.Connection = sqlConn;
             DataTable dt = new DataTable();
             DataSet ds = new DataSet();
@@ -865,7 +866,8 @@ namespace DBUtility
 
         public DataSet ConvertToDS(SqlCommand comm)
         {
-            sqlConn.Open();
+            if (sqlConn.State != ConnectionState.Open)
+                sqlConn.Open();
             comm.Connection = sqlConn;
             DataTable dt = new DataTable();
             DataSet ds = new DataSet();

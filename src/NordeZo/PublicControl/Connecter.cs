@@ -13,6 +13,7 @@ namespace NordeZo.PublicControl {
 		/// </summary>
         public static string connectString = ConfigurationManager.ConnectionStrings["DordaRiaDataBase"].ConnectionString;
 
+		[System.ThreadStatic]
 		private static SqlConnection conn = null;
 		private static SqlConnection seaConn = null;
 		public static SqlConnection GetConnection()

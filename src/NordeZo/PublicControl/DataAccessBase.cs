@@ -149,7 +149,10 @@ namespace NordeZo.PublicControl
                     this.mConn = Connecter.GetConnection();
                     selectCommand.Connection = this.mConn;
                 }
-                selectCommand.Connection.Open();
+                if (selectCommand.Connection.State != ConnectionState.Open)
+                {
+                    selectCommand.Connection.Open();
+                }
                 return selectCommand.ExecuteNonQuery();
             }
             finally
@@ -205,6 +208,9 @@ namespace NordeZo.PublicControl
             if (this.mOprationData == null)
                 throw new ArgumentNullException("DataTable");
 
+            this.mHasException = false;
+            this.mAdapter.RowUpdating -= mAdapter_RowUpdating;
+            this.mAdapter.RowUpdated -= mAdapter_RowUpdated;
             this.mAdapter.RowUpdating += mAdapter_RowUpdating;
             this.mAdapter.RowUpdated += mAdapter_RowUpdated;
 
@@ -252,7 +258,7 @@ namespace NordeZo.PublicControl
             catch (Exception ex)
             {
 
-                if (this.mIsAutonomy)
+                if (this.mIsAutonomy && this.mTran != null && this.mTran.Connection != null)
                 {
                     this.mTran.Rollback();
                 }
@@ -294,7 +300,7 @@ namespace NordeZo.PublicControl
                     {
                         strSql = strSql.Substring(5);
                     }
-                    if (strSql.Length < 4 || strSql.Substring(0, 4).ToUpper() != "AND ")
+                    if (strSql.Length < 4 || (strSql.Substring(0, 4).ToUpper() != "AND " && strSql.Substring(0, 4).ToUpper() != "AND("))
                     {
                         strSql = "AND " + strSql;
                     }
@@ -456,7 +462,7 @@ namespace NordeZo.PublicControl
                 string strWhere = sqlCondition == null ? "" : sqlCondition.Trim();
                 if (strWhere != "")
                 {
-                    if (strWhere.Length < 4 || strWhere.Substring(0, 4).ToUpper() != "AND ")
+                    if (strWhere.Length < 4 || (strWhere.Substring(0, 4).ToUpper() != "AND " && strWhere.Substring(0, 4).ToUpper() != "AND("))
                     {
                         strWhere = "AND " + strWhere;
                     }
