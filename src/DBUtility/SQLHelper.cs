@@ -117,7 +117,7 @@ namespace DBUtility
                             sqlDbAdapater.UpdateCommand.Transaction = mTran;
                         }
 
-                        int hasEffect = sqlDbAdapater.Update(updataTable);
+                        sqlDbAdapater.Update(updataTable);
                         mTran.Commit();
                         //清除缓存
                         if (sqlDbAdapater.UpdateCommand != null) sqlDbAdapater.UpdateCommand.Parameters.Clear();
@@ -147,7 +147,7 @@ namespace DBUtility
                         sqlDbAdapater.UpdateCommand.Transaction = mTran;
                     }
 
-                    int hasEffect = sqlDbAdapater.Update(updataTable);
+                    sqlDbAdapater.Update(updataTable);
                     //清除缓存
                     if (sqlDbAdapater.UpdateCommand != null) sqlDbAdapater.UpdateCommand.Parameters.Clear();
                     if (sqlDbAdapater.InsertCommand != null) sqlDbAdapater.InsertCommand.Parameters.Clear();
@@ -326,8 +326,7 @@ namespace DBUtility
             DataSet dset = null;
             try
             {
-                string sql;
-                 sql = parameter.StrSqlSelectCondition == null ? "" : parameter.StrSqlSelectCondition.Trim();
+                string sql = parameter.StrSqlSelectCondition == null ? "" : parameter.StrSqlSelectCondition.Trim();
                  if (sql != "")
                  {
                      if (sql.Length >= 5 && sql.Substring(0, 5).ToUpper() == "WHERE")
@@ -580,7 +579,6 @@ namespace DBUtility
         //执行sqlcommand
         public string ExecuteNonQuery(SqlCommand sqlCmd, string OutParameterName)
         {
-            int rowCount = 0; //语句执行后影响的行数
             string NoteNumber = "";
             sqlCmd.Connection = sqlConn;
             if (sqlConn != null && sqlConn.State != ConnectionState.Open)
@@ -593,7 +591,7 @@ namespace DBUtility
                 {
                     sqlCmd.Transaction = tmptran;
                     //执行语句
-                    rowCount = sqlCmd.ExecuteNonQuery();
+                    sqlCmd.ExecuteNonQuery();
 
                     //获取返回编号
                     if (!string.IsNullOrEmpty(OutParameterName))
@@ -659,8 +657,7 @@ namespace DBUtility
                 DataSet dset = new DataSet();
                 SqlCommand cmd = new SqlCommand();
 
-                string sql;
-                sql = parameter.StrSqlSelectCondition == null ? "" : parameter.StrSqlSelectCondition.Trim();
+                string sql = parameter.StrSqlSelectCondition == null ? "" : parameter.StrSqlSelectCondition.Trim();
                 if (sql != "")
                 {
                     if (sql.Length >= 5 && sql.Substring(0, 5).ToUpper() == "WHERE")
@@ -697,7 +694,7 @@ namespace DBUtility
                         {
                             int remainder;
                             parameter.IntPageIndex = Math.DivRem(count, parameter.IntPageSize, out remainder);
-                            parameter.IntPageIndex = remainder == 0 ? parameter.IntPageIndex : ++parameter.IntPageIndex;
+                            parameter.IntPageIndex = remainder == 0 ? parameter.IntPageIndex : parameter.IntPageIndex + 1;
                         }
 
                         cmd.CommandText = "P_SelectPagination";
@@ -787,10 +784,8 @@ namespace DBUtility
                     int count = (int)obj;
                     if (count > 0)
                     {
-                        int startIndex = 1;
-                        int endIndex = 100000000;
-                        startIndex = (parameter.IntPageIndex - 1) * parameter.IntPageSize + 1;
-                        endIndex = startIndex + parameter.IntPageSize - 1;
+                        int startIndex = (parameter.IntPageIndex - 1) * parameter.IntPageSize + 1;
+                        int endIndex = startIndex + parameter.IntPageSize - 1;
                         if (startIndex > count)
                         {
                             startIndex = count - parameter.IntPageSize + 1;
@@ -842,7 +837,6 @@ namespace DBUtility
             if (sqlConn.State != ConnectionState.Open)
                 sqlConn.Open();
             comm.Connection = sqlConn;
-            DataTable dt = new DataTable();
             DataSet ds = new DataSet();
             try
             {
@@ -869,7 +863,6 @@ namespace DBUtility
             if (sqlConn.State != ConnectionState.Open)
                 sqlConn.Open();
             comm.Connection = sqlConn;
-            DataTable dt = new DataTable();
             DataSet ds = new DataSet();
             try
             {
