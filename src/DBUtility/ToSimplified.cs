@@ -24,7 +24,7 @@ namespace DBUtility
         public static string ToSimplifieds(string source)
         {
             string target = new string(' ', source.Length);
-            int r = LCMapString(LOCALE_SYSTEM_DEFAULT, LCMAP_SIMPLIFIED_CHINESE, source, source.Length, target, source.Length);
+            LCMapString(LOCALE_SYSTEM_DEFAULT, LCMAP_SIMPLIFIED_CHINESE, source, source.Length, target, source.Length);
             return target;
         }
 
