@@ -368,9 +368,9 @@ namespace DBUtility
         }
 
         /// <summary>
-        /// 依据SQLcontents语句生成DataSet
+        /// 依据SQL语句生成DataSet
         /// </summary>
-        /// <param name="cmdText">SQLcontents语句或存储过程</param>
+        /// <param name="cmdText">SQL语句或存储过程</param>
         /// <param name="tableNames">table名集合</param>
         /// <param name="commandParameters">参数集合</param>
         /// <returns>DataSet</returns>
@@ -415,7 +415,7 @@ namespace DBUtility
 
 
         /// <summary>
-        /// 依据SQLcontents语句生成DataSet
+        /// 依据SQL语句生成DataSet
         /// </summary>
         /// <param name="cmdSqlQuerySentence">查询命令</param>
         /// <param name="tableNames">数据源所有映射表名</param>
@@ -469,7 +469,7 @@ namespace DBUtility
 
 
         /// <summary>
-        /// 依据SQLcontents语句生成DataSet
+        /// 依据SQL语句生成DataSet
         /// </summary>
         /// <param name="cmdSqlQuerySentence">查询命令</param>
         /// <param name="tableName">数据映射表</param>

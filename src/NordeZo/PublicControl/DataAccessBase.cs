@@ -62,7 +62,7 @@ namespace NordeZo.PublicControl
         /// <summary>
         /// 执行查询，返回DataSet类型数据(支持多表连接)，完成后关闭数据库连接
         /// </summary>
-        /// <param name="selectCommand">r查询语句</param>
+        /// <param name="selectCommand">查询语句</param>
         /// <param name="tableNames">表名</param>
         /// <returns>包含查询结果的DataSet对象</returns>
         public virtual DataSet SelectDataSet(SqlCommand selectCommand, string[] tableNames)
@@ -137,7 +137,7 @@ namespace NordeZo.PublicControl
         /// <summary>
         /// 执行查询，返回影响的行数（主要在数据库大量数据插入查询方面使用）,完成后关闭数据库连接
         /// </summary>
-        /// <param name="selectCommand">r查询语句</param>
+        /// <param name="selectCommand">查询语句</param>
         /// <returns>影响的行数</returns>
         public virtual int SelectNonQuery(SqlCommand selectCommand)
         {
